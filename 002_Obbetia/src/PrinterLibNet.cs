@@ -460,7 +460,7 @@ namespace Obbetia
             public static extern int PRNResetDecoder();
 
             [DllImport("PrinterLib.dll", EntryPoint = "PRNDecodeBarcode", CharSet = CharSet.Ansi)]
-            public static extern int PRNDecodeBarcode(ref int dwDataLen, char[] szBarcodeData);
+            public static extern int PRNDecodeBarcode(ref int dwDataLen, [Out] char[] szBarcodeData);
         }
     }
 }
