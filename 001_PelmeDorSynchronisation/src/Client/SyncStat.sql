@@ -1,0 +1,8 @@
+CREATE TABLE IF NOT EXISTS SyncStat (
+    TableName TEXT NOT NULL PRIMARY KEY,
+    ServerLastModified DATETIME NULL,
+    ServerLastId INTEGER NOT NULL DEFAULT 0,
+    UploadTotal INTEGER NOT NULL DEFAULT 0,
+    DownloadTotal INTEGER NOT NULL DEFAULT 0,
+    SyncStatLastModified DATETIME NULL
+);

@@ -1,0 +1,9 @@
+namespace PelmeDor.Synchronisation
+{
+    public enum SyncDirection
+    {
+        Upload,
+        Download,
+        BiDirectional
+    }
+}
