@@ -25,7 +25,7 @@ namespace SoftwareUpdateClient
         /// The file sits next to the executing assembly; CodeBase gives its location, so the
         /// settings file travels with the program.
         /// </summary>
-        public static string SettingsFilePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\SoftwareUpdateClient.ini";
+        public static string SettingsFilePath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath) + "\\SoftwareUpdateClient.ini";
 
         public static string Get(string key)
         {

@@ -1,6 +1,6 @@
 namespace SoftwareUpdateClient {
     using PelmeDor.Mobile.Common.Forms;
-    using PelmeDor.Mobile.Common.Utilities;
+    using Utilities = UpdateClient.Utilities;
     using System;
     using System.Drawing;
     using System.IO;
@@ -343,7 +343,7 @@ namespace SoftwareUpdateClient {
 
             // The ini path comes from the assembly's code base. For example, \Program
             // Files\App\Updater.exe gives \Program Files\App\Updater.ini.
-            string CodeBase = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase;
+            string CodeBase = new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath;
             string baseDir = System.IO.Path.GetDirectoryName(CodeBase);
             string fileName = System.IO.Path.GetFileNameWithoutExtension(CodeBase);
             string iniFile = System.IO.Path.Combine(baseDir, fileName + ".ini");

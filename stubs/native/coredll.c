@@ -9,6 +9,8 @@
  *   COREDLL_RFID_ENABLE_ERROR code the reader answers to enable, e.g. 51 (default: enable works)
  *   COREDLL_OEMINFO           OEM info string (SPI_GETOEMINFO)
  *   COREDLL_PLATFORM          platform type string (SPI_GETPLATFORMTYPE)
+ *   COREDLL_DEVICE_ID         the handheld's device id (IOCTL_HAL_GET_DEVICEID), default HANDHELD-0001
+ *   COREDLL_TASKBAR_LOG       file that receives "shown"/"hidden" when the task bar changes
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -153,13 +155,49 @@ int DeviceIoControl(intptr_t handle, int32_t code, const int32_t *in, int32_t in
     return refuse(out, RFID_ERR_UNKNOWN);
 }
 
+static int battery_idle_timeout = 180;
+
 int SystemParametersInfo(uint32_t action, uint32_t param, char *value, uint32_t winIni)
 {
     const char *text;
+    if (action == 251) { battery_idle_timeout = (int)param; return 1; }           /* SPI_SETBATTERYIDLETIMEOUT */
+    if (action == 252) { if (!value) return 0; memcpy(value, &battery_idle_timeout, sizeof(int)); return 1; }
     if (action == 0x0102) text = setting("COREDLL_OEMINFO", "Generic CE device");
     else if (action == 0x0101) text = setting("COREDLL_PLATFORM", "PocketPC");
     else return 0;
     if (!value || param == 0) return 0;
     snprintf(value, param, "%s", text);
     return 1;
+}
+
+int KernelIoControl(uint32_t code, void *in, uint32_t inSize, unsigned char *out, uint32_t outSize, uint32_t *returned)
+{
+    const char *id = setting("COREDLL_DEVICE_ID", "HANDHELD-0001");
+    size_t length = strlen(id);
+    if (code != 0x01010054u) { last_error = 50; return 0; }                  /* IOCTL_HAL_GET_DEVICEID */
+    if (!out || outSize < length) { last_error = 122; return 0; }
+    memcpy(out, id, length);
+    if (returned) *returned = (uint32_t)length;
+    return 1;
+}
+
+#define TASKBAR_WINDOW ((intptr_t)0x7B00)
+static int taskbar_visible = 1;
+
+intptr_t FindWindow(const void *className, const void *windowName)
+{
+    char name[64] = "";
+    if (className) narrow(className, name, sizeof name);
+    return strcmp(name, "HHTaskBar") == 0 ? TASKBAR_WINDOW : 0;
+}
+
+int ShowWindow(intptr_t window, int command)
+{
+    int was = taskbar_visible;
+    if (window != TASKBAR_WINDOW) return 0;
+    taskbar_visible = command != 0;
+    const char *log = getenv("COREDLL_TASKBAR_LOG");
+    FILE *f = log && *log ? fopen(log, "a") : NULL;
+    if (f) { fprintf(f, "%s\n", taskbar_visible ? "shown" : "hidden"); fclose(f); }
+    return was;
 }
