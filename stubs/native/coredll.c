@@ -10,7 +10,6 @@
  *   COREDLL_OEMINFO           OEM info string (SPI_GETOEMINFO)
  *   COREDLL_PLATFORM          platform type string (SPI_GETPLATFORMTYPE)
  *   COREDLL_DEVICE_ID         the handheld's device id (IOCTL_HAL_GET_DEVICEID), default HANDHELD-0001
- *   COREDLL_TASKBAR_LOG       file that receives "shown"/"hidden" when the task bar changes
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -105,12 +104,6 @@ intptr_t CreateFile(const void *fileName, uint32_t access, uint32_t share, void 
     return RFID_HANDLE_BASE + number;
 }
 
-intptr_t CreateFileW(const void *fileName, uint32_t access, uint32_t share, void *security,
-                     uint32_t creation, uint32_t flags, void *templateFile)
-{
-    return CreateFile(fileName, access, share, security, creation, flags, templateFile);
-}
-
 static int rfid_handle(intptr_t handle)
 {
     int number = (int)(handle - RFID_HANDLE_BASE);
@@ -196,8 +189,5 @@ int ShowWindow(intptr_t window, int command)
     int was = taskbar_visible;
     if (window != TASKBAR_WINDOW) return 0;
     taskbar_visible = command != 0;
-    const char *log = getenv("COREDLL_TASKBAR_LOG");
-    FILE *f = log && *log ? fopen(log, "a") : NULL;
-    if (f) { fprintf(f, "%s\n", taskbar_visible ? "shown" : "hidden"); fclose(f); }
     return was;
 }
