@@ -40,7 +40,6 @@ namespace PelmeDor.Mobile.Common.Forms
             FormBorderStyle = FormBorderStyle.FixedDialog;
             ControlBox = false;
             StartPosition = FormStartPosition.CenterScreen;
-            TopMost = true;
             ShowInTaskbar = false;
             BackColor = Color.White;
             ClientSize = new Size(220, 100);
