@@ -143,12 +143,14 @@ namespace Tests
             ServerRows(parent, "7, '2026-03-01 10:00:00.0000000', 'seven', NULL");
             new SQLiteSyncStatProvider(device).UpdateSyncStat(new SyncStat(parent, new DateTime(2026, 3, 1, 10, 0, 0, DateTimeKind.Utc), 7));
             Device("INSERT INTO [" + parent + "] (Id, Name, Dirty) VALUES (7, 'seven edited', 1)");
+            Device("INSERT INTO [" + child + "] (Id, Name, ParentId) VALUES (3, 'no parent', 0)");
 
             Run(Manager());
 
             Assert.Equal("seven edited", server.Scalar("SELECT Name FROM [" + parent + "] WHERE Id = 7"));
             Assert.Equal(1L, (long)server.Scalar("SELECT COUNT(*) FROM [" + parent + "]"));
             Assert.Equal(0L, (long)Device("SELECT Dirty FROM [" + parent + "] WHERE Id = 7"));
+            Assert.Equal(0L, (long)Device("SELECT ParentId FROM [" + child + "] WHERE Id = 3"));
         }
 
         [Fact]

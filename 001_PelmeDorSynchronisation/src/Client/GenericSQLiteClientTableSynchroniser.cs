@@ -243,17 +243,23 @@ namespace PelmeDor.Synchronisation.Client
             // Do everything inside of a transaction, so that if any updates fail, then we can revert the whole set of changes
             using (SQLiteTransaction transaction = this.connection.BeginTransaction())
             {
-                foreach (FieldInfo field in foreignKeyFields)
+                // An update of an existing record has no client id to replace: remapping 0 would
+                // rewrite every id or foreign key that holds 0.
+                if (isCreate)
                 {
-                    // These commands are not passed the transaction; SQLite runs them on the same
-                    // connection inside the open transaction.
-                    SQLiteCommand fkCmd = new SQLiteCommand(this.connection);
-                    fkCmd.CommandText = string.Format("UPDATE [{0}] SET [{1}] = @ServerId WHERE [{1}] = @ClientId",
-                        field.TableName,
-                        field.FieldName);
-                    fkCmd.Parameters.AddWithValue("@ClientId", recordChangeResult.ClientId);
-                    fkCmd.Parameters.AddWithValue("@ServerId", recordChangeResult.ServerId);
-                    fkCmd.ExecuteNonQuery();
+                    foreach (FieldInfo field in foreignKeyFields)
+                    {
+                        // These commands are not passed the transaction; SQLite runs them on the same
+                        // connection inside the open transaction.
+                        SQLiteCommand fkCmd = new SQLiteCommand(this.connection);
+                        fkCmd.CommandText = string.Format("UPDATE [{0}] SET [{1}] = @ServerId WHERE [{1}] = @ClientId",
+                            field.TableName,
+                            field.FieldName);
+                        fkCmd.Parameters.AddWithValue("@ClientId", recordChangeResult.ClientId);
+                        fkCmd.Parameters.AddWithValue("@ServerId", recordChangeResult.ServerId);
+                        fkCmd.ExecuteNonQuery();
+                        fkCmd.Dispose();
+                    }
                 }
 
                 #region Testing 
@@ -278,6 +284,7 @@ namespace PelmeDor.Synchronisation.Client
 
 
                         object val = cmd.ExecuteScalar();
+                        cmd.Dispose();
 
                         if (val != null && val != DBNull.Value)
                         {
@@ -343,6 +350,7 @@ namespace PelmeDor.Synchronisation.Client
                     }
 
                     cmd.ExecuteNonQuery();
+                    cmd.Dispose();
                     System.Threading.Thread.Sleep(5);
 
                     // Add the SyncRecord to the result object

@@ -93,9 +93,8 @@ namespace PelmeDor.Synchronisation.Client
 
             set
             {
-                // The lock only covers writes. The check in Synchronise followed by the set in
-                // CreateASynchroniseThread is not atomic, so two callers could both see the flag
-                // as false.
+                // Synchronise holds the same lock over its check and the set in
+                // CreateASynchroniseThread, so two callers cannot both see the flag as false.
                 lock (ISBUSY_LOCK)
                 {
                     this.isBusy = value;
@@ -155,14 +154,17 @@ namespace PelmeDor.Synchronisation.Client
         {
             try
             {
-                if (!this.IsBusy)
+                lock (ISBUSY_LOCK)
                 {
-                    TextLogger.LogIfDebugging("Synchronise Is Not Busy");
-                    CreateASynchroniseThread();
-                }
-                else
-                {
-                    TextLogger.LogIfDebugging("Synchronise Is Busy");
+                    if (!this.IsBusy)
+                    {
+                        TextLogger.LogIfDebugging("Synchronise Is Not Busy");
+                        CreateASynchroniseThread();
+                    }
+                    else
+                    {
+                        TextLogger.LogIfDebugging("Synchronise Is Busy");
+                    }
                 }
             }
             catch (Exception ex)

@@ -147,6 +147,7 @@ namespace PelmeDor.Mobile.Common
         {
             if (e.Exception != null)
             {
+                TextLogger.Log(e.Exception, "Synchronisation failed");
             }
         }
 
