@@ -367,8 +367,7 @@ namespace Obbetia
             // 解码
             public static int PRNDecodeBarcode(out string szBarcodeData)
             {
-                // dwDataLen is passed in as 0 and whatever the driver writes back is never read;
-                // the returned string is built from the whole buffer instead.
+                // dwDataLen is passed in as 0 and the driver writes back the length it decoded.
                 int nResult = 0;
                 
                 int dwDataLen=0;
@@ -385,10 +384,9 @@ namespace Obbetia
                     nResult = Def.FUNCTION_UNSUPPORT;
                 }
 
-                // Runs on failure too, since it sits after the catch. The result is always 256
-                // characters long: unused slots stay '\0' and are not trimmed, so callers must cut
-                // at the first '\0' before comparing or displaying.
-                szBarcodeData = new string(szData);
+                // Runs on failure too, since it sits after the catch; the string holds the
+                // dwDataLen characters the driver reported.
+                szBarcodeData = new string(szData, 0, dwDataLen);
 
                 return nResult;
             }
