@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using IxroVex.RFID;
 using Microsoft.Win32;
 using Xunit;
@@ -42,6 +43,9 @@ namespace Tests
             }
         }
 
+        [DllImport("coredll")]
+        private static extern int CoredllOpenSearches();
+
         private static RFIDDriverMessages Raised(Action action)
         {
             return Assert.Throws<RFIDDriverException>(action).RFIDDriverMessage;
@@ -52,8 +56,10 @@ namespace Tests
         {
             Register("RFIDDevice2", 2);
             RFIDDriver driver = new RFIDDriver(2);
+            int searches = CoredllOpenSearches();
 
             Assert.True(driver.IsInstalled);
+            Assert.Equal(searches, CoredllOpenSearches());
             Assert.Equal("Reader RFIDDevice2", driver.Reference);
             Assert.Equal("HF 13.56 MHz", driver.Frequency);
             Assert.Equal("Supplier", driver.Supplier);

@@ -178,6 +178,9 @@ namespace IxroVex.RFID
         [DllImport("coredll.dll", SetLastError = true)]
         private static extern IntPtr FindFirstDevice(DeviceSearchType searchType,IntPtr searchParam,ref DEVMGR_DEVICE_INFORMATION pdi);
 
+        [DllImport("coredll.dll")]
+        static extern bool FindClose(IntPtr hFindFile);
+
         [DllImport("coredll.dll", SetLastError = true)]
         static extern int GetLastError();
 
@@ -521,6 +524,7 @@ namespace IxroVex.RFID
             searchParam = Marshal.StringToBSTR(searchParamString);
             GetLastError();
             IntPtr device = FindFirstDevice(searchType, searchParam, ref pdi);
+            Marshal.FreeBSTR(searchParam);
             if (((int)device) == -1)
             {
                 int lastError = GetLastError();
@@ -536,6 +540,7 @@ namespace IxroVex.RFID
             }
             else
             {
+                FindClose(device);
                 return pdi.hDevice;
             }
         }
@@ -689,7 +694,7 @@ namespace IxroVex.RFID
                     infos.Add(caption + ": " + (tempId != 0 ? tempId.ToString() : "(null)"));
                 }
                 else
-                    infos.Add(RFIDDeviceKey + ": (null)");
+                    infos.Add(caption + ": (null)");
 
                 // The DLL presence line appears only when DllName is set.
                 if (tempstr2 != null)

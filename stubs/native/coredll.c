@@ -22,12 +22,14 @@
 #define ERROR_NO_MORE_FILES 18
 #define RFID_HANDLE_BASE 0x5200
 #define RFID_MAX 9
+#define SEARCH_HANDLE_BASE 0x7700
 
 enum { RFID_ERR_ALREADY_ENABLED = 5, RFID_ERR_ALREADY_DISABLED = 6, RFID_ERR_DRIVER_NOT_ENABLED = 7,
        RFID_ERR_UNKNOWN = 10 };
 
 static int last_error = 0;
 static int rfid_enabled[RFID_MAX + 1];
+static int open_searches = 0;
 
 int GetLastError(void) { return last_error; }
 
@@ -88,8 +90,22 @@ intptr_t FindFirstDevice(int searchType, const void *searchParam, struct devmgr_
     }
     info->device = RFID_HANDLE_BASE + number;
     info->parent = 0;
-    return 0x7700 + number;
+    open_searches++;
+    return SEARCH_HANDLE_BASE + number;
 }
+
+int FindClose(intptr_t search)
+{
+    if (search <= SEARCH_HANDLE_BASE || search > SEARCH_HANDLE_BASE + RFID_MAX || !open_searches) {
+        last_error = ERROR_INVALID_HANDLE;
+        return 0;
+    }
+    open_searches--;
+    return 1;
+}
+
+/* For tests: how many search handles from FindFirstDevice are not yet closed. */
+int CoredllOpenSearches(void) { return open_searches; }
 
 intptr_t CreateFile(const void *fileName, uint32_t access, uint32_t share, void *security,
                     uint32_t creation, uint32_t flags, void *templateFile)
