@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Reflection;
 using PelmeDor.Mobile.Common.Device;
 using PelmeDor.Mobile.Devices.Casio.Common;
 using SoftwareUpdateClient;
@@ -121,7 +122,15 @@ namespace Tests
 
             string repeated = Path.Combine(folder, "repeated.ini");
             File.WriteAllLines(repeated, new[] { "a=1", "=skipped", "no equals", "a=2" });
-            Assert.Throws<ArgumentException>(() => INIFileAccess.LoadFromFile(repeated));
+            Assert.Equal(new Dictionary<string, string> { { "a", "2" } }, INIFileAccess.LoadFromFile(repeated));
+
+            // As at a program start with no settings file yet: set values are kept and saved.
+            File.Delete(INIFileAccess.SettingsFilePath);
+            typeof(INIFileAccess).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            INIFileAccess.Set("DownloadFolder", "set first");
+            Assert.Equal("set first", INIFileAccess.Get("DownloadFolder"));
+            INIFileAccess.SetAndSave("UpdateService", "saved");
+            Assert.Equal("saved", INIFileAccess.LoadFromFile(INIFileAccess.SettingsFilePath)["UpdateService"]);
         }
     }
 }

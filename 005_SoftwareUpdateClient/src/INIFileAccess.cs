@@ -29,8 +29,8 @@ namespace SoftwareUpdateClient
 
         public static string Get(string key)
         {
-            // If the file is missing, loaded stays false and every call retries Load, picking the
-            // file up once it appears.
+            // Loads once; with the file missing the settings start empty and a later Load call
+            // picks the file up.
             if (!loaded) Load();
             // Default 
             string value = "";
@@ -90,8 +90,8 @@ namespace SoftwareUpdateClient
         // Public
         public static void Load()
         {
-            // With no file present the dictionary is cleared each time, discarding any in-memory
-            // Set values.
+            // With no file present the dictionary is cleared, and it counts as loaded so that
+            // values set afterwards are kept until saved.
             if (File.Exists(SettingsFilePath))
             {
                 settingsDictionary = LoadFromFile(SettingsFilePath);
@@ -100,6 +100,7 @@ namespace SoftwareUpdateClient
             else
             {
                 settingsDictionary = new Dictionary<string, string>();
+                loaded = true;
             }
         }
 
@@ -128,9 +129,8 @@ namespace SoftwareUpdateClient
                     {
                         string key = line.Substring(0, index);
                         string value = line.Substring(index + 1);
-                        // Add throws on a duplicate key, so a file repeating a key fails to load
-                        // entirely.
-                        dictionary.Add(key, value);
+                        // A key repeated on a later line takes that line's value.
+                        dictionary[key] = value;
                     }
                 }
             }

@@ -52,9 +52,15 @@ namespace SoftwareUpdateClient
 
                         Device.AutoPowerOffEnabled = false;
 
-                        Application.Run(new frmUpdateClientDriver());
-                        Device.Disconnect();
-                        Device.DeInitialise();
+                        try
+                        {
+                            Application.Run(new frmUpdateClientDriver());
+                        }
+                        finally
+                        {
+                            Device.Disconnect();
+                            Device.DeInitialise();
+                        }
                         WinAPI.ShowTaskBar();
                     }
                 }

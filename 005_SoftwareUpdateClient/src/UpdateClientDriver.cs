@@ -28,8 +28,7 @@ namespace SoftwareUpdateClient
                 // The check-disabled and display keys are required; a missing one goes to the
                 // catch with display still true.
                 display = INIFileAccess.GetOrThrowIfNotExists("DisplayExceptionMessages").CompareTo("1") == 0;
-                // Logging only happens when errors are also displayed, since it sits inside the
-                // display branch below.
+                // Logging and display are set apart, so an error can be logged without a message.
                 logging = INIFileAccess.GetValueOrDefault("LoggingEnabled", "1").CompareTo("1") == 0;
                 bool disabled = INIFileAccess.GetOrThrowIfNotExists("DisableVersionUpgradeCheck").CompareTo("1") == 0;
                 
@@ -98,14 +97,14 @@ namespace SoftwareUpdateClient
                 // the service call.
                 if (exception != null)
                 {
+                    if (logging)
+                    {
+                        TextLogger.Log("About to log UpdateClientDriver.InstallUpdateIfRequired exception");
+                        TextLogger.Log(exception);
+                        TextLogger.Log("Finished to logging UpdateClientDriver.InstallUpdateIfRequired exception");
+                    }
                     if (display)
                     {
-                        if (logging)
-                        {
-                            TextLogger.Log("About to log UpdateClientDriver.InstallUpdateIfRequired exception");
-                            TextLogger.Log(exception);
-                            TextLogger.Log("Finished to logging UpdateClientDriver.InstallUpdateIfRequired exception");
-                        }
                         MessageBox.Show(String.Format("Exception ={0}", exception.Message), "Install Update");
                     }
                 }

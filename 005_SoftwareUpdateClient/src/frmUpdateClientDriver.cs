@@ -354,10 +354,9 @@ namespace SoftwareUpdateClient {
             this.SetStatus("Checking For An Update Please Wait ...");
 
             // Without the ini file no connection is attempted. CompleteProcessesing still runs
-            // below.
+            // below and closes the form on the UI thread.
             if (!File.Exists(iniFile)) {
                 MessageBox_Show("Can't find file \"" + fileName + "\".ini - will not search for updates without this configuration file.", "Missing Config");
-                this.Close();
             } else {
                 // At most three attempts. The loop stops early on a successful connect or once
                 // Quit has set ShuttingDown.
