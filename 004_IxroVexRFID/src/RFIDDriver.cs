@@ -321,9 +321,7 @@ namespace IxroVex.RFID
                 if (IsInstalled)
                 {
                     string key="SOFTWARE\\IxroVex\\" + RFIDDeviceKey;
-                    string subkey="";
-
-                    subkey = "Name";
+                    string subkey = "Name";
                     string tempstr = "";
                     using (Microsoft.Win32.RegistryKey tempkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key))
                     {
@@ -351,9 +349,7 @@ namespace IxroVex.RFID
                 {
 
                     string key="SOFTWARE\\IxroVex\\" + RFIDDeviceKey;
-                    string subkey="";
-
-                    subkey = "FrequencyType";
+                    string subkey = "FrequencyType";
                     string tempstr = "";
                     using (Microsoft.Win32.RegistryKey tempkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key))
                     {
@@ -378,9 +374,7 @@ namespace IxroVex.RFID
                 if (IsInstalled)
                 {
                     string key="SOFTWARE\\IxroVex\\" + RFIDDeviceKey;
-                    string subkey="";
-
-                    subkey = "Supplier";
+                    string subkey = "Supplier";
                     string tempstr = "";
                     using (Microsoft.Win32.RegistryKey tempkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key))
                     {
@@ -407,8 +401,7 @@ namespace IxroVex.RFID
                 {
 
                     string key="SOFTWARE\\IxroVex\\" + RFIDDeviceKey;
-                    string subkey="";
-                    subkey = "Module";
+                    string subkey = "Module";
                     string tempstr = "";
                     using (Microsoft.Win32.RegistryKey tempkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key))
                     {
@@ -448,8 +441,7 @@ namespace IxroVex.RFID
 
                     string key="SOFTWARE\\IxroVex\\" + RFIDDeviceKey;
 
-                    string subkey="";
-                    subkey = "DllVersion";
+                    string subkey = "DllVersion";
                     string tempstr = "";
                     using (Microsoft.Win32.RegistryKey tempkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key))
                     {
@@ -462,8 +454,7 @@ namespace IxroVex.RFID
                     }
                     // Version needs at least major and minor parts. "1.2.3" parses, while "1" or a
                     // non-numeric string throws.
-                    Version tempversion=  new Version(tempstr);
-                    return tempversion;
+                    return new Version(tempstr);
                 }
                 else
                     throw new RFIDDriverException(RFIDDriverMessages.RFID_ERR_DRIVER_NOT_INSTALLED);
@@ -482,7 +473,7 @@ namespace IxroVex.RFID
         private void Open(int connectionNumber)// throws RFIDDriverException
         {
             // Share mode 0 requests no sharing. Example: connection number 3 opens "RFD3:".
-            hMSD = CreateFile(String.Format("RFD{0}:",connectionNumber), (uint)GENERIC_EXECUTE,(uint)0,(IntPtr)0,(uint)OPEN_EXISTING,(uint)0,(IntPtr)0);
+            hMSD = CreateFile(String.Format("RFD{0}:",connectionNumber), GENERIC_EXECUTE, 0, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
             // Only INVALID_HANDLE_VALUE is treated as a failure here, while IsOpen also treats
             // zero as closed.
             if (hMSD.Equals((IntPtr)INVALID_HANDLE_VALUE))
@@ -520,12 +511,11 @@ namespace IxroVex.RFID
             DeviceSearchType searchType = DeviceSearchType.DeviceSearchByDeviceName;
             DEVMGR_DEVICE_INFORMATION pdi = new DEVMGR_DEVICE_INFORMATION();
             pdi.dwSize = (uint)Marshal.SizeOf(pdi);
-            IntPtr searchParam;
-            searchParam = Marshal.StringToBSTR(searchParamString);
+            IntPtr searchParam = Marshal.StringToBSTR(searchParamString);
             GetLastError();
             IntPtr device = FindFirstDevice(searchType, searchParam, ref pdi);
             Marshal.FreeBSTR(searchParam);
-            if (((int)device) == -1)
+            if ((int)device == INVALID_HANDLE_VALUE)
             {
                 int lastError = GetLastError();
                 // Error 18 is the Win32 "no more files" result, which FindFirstDevice gives when
@@ -629,10 +619,9 @@ namespace IxroVex.RFID
                 if (tempstr == null)
                     throw new RFIDDriverException(RFIDDriverMessages.RFID_ERR_DRIVER_NOT_INSTALLED);
 
-                int id = 0;
                 // The value must be stored as a DWORD. A missing value or a string makes this cast
                 // throw, which IsInstalled reports as false.
-                id = (int)tempkey.GetValue("ConnectionType");
+                int id = (int)tempkey.GetValue("ConnectionType");
 
                 string fileName = (string)tempkey.GetValue("DllName");
                 // Only the Windows folder is checked, so a DLL placed elsewhere counts as missing.
