@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using Oxbow.Tools;
 using UpdateClient.Utilities;
-using CasioCommon = PelmeDor.Mobile.Devices.Casio.Common;
 using PelmeDor.Mobile.Common.Device;
 using PelmeDor.Mobile.Devices.Casio.Common;
 

@@ -50,12 +50,12 @@ namespace SoftwareUpdateClient
 
                     // Call into the update service to see if there is a new software version
                     bool isNewVersion = false;
-                    string produtid = "";
+                    string updateUrl = "";
                     string description = "";
                     string version = "";
                     // The service reports failure through the exception out parameter rather than
                     // by throwing, and the finally block reports it the same way.
-                    SoftwareUpdater.NewVersionRequired(deviceId, updateService, out isNewVersion, out produtid, out description, out version, out exception);
+                    SoftwareUpdater.NewVersionRequired(deviceId, updateService, out isNewVersion, out updateUrl, out description, out version, out exception);
 
                     if (isNewVersion)
                     {
@@ -67,7 +67,7 @@ namespace SoftwareUpdateClient
                         // an install.
                         if (MessageBox.Show(String.Format("Do you want to install the new version {0} '{1}' now?", version, description), "New Version Found", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes)
                         {
-                            NewVersion.Install(deviceId, updateService, produtid, iniFilePath, frm, description, version);
+                            NewVersion.Install(deviceId, updateService, updateUrl, iniFilePath, frm, description, version);
                         }
                         else
                         {

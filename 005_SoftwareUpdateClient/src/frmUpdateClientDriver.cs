@@ -1,6 +1,5 @@
 namespace SoftwareUpdateClient {
     using PelmeDor.Mobile.Common.Forms;
-    using Utilities = UpdateClient.Utilities;
     using System;
     using System.Drawing;
     using System.IO;
@@ -456,7 +455,7 @@ namespace SoftwareUpdateClient {
             // Capture which thread called us - did it via the main app thread ?
             if (this.InvokeRequired) {
                 // Not the same thread Invoke an event on the thread that is allowed to act on the control
-                this.Invoke(new SetStatus_delegate(this.SetTask), new object[] { Task });
+                this.Invoke(new SetTask_delegate(this.SetTask), new object[] { Task });
                 return;
             }
 

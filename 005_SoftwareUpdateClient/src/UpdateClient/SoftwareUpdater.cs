@@ -13,11 +13,11 @@ namespace UpdateClient
         /// lines: NewVersionRequired (1 or 0), and for a new version UpdateURL (where the update's
         /// zip is), Description and Version. A failure comes back in exception, never thrown.
         /// </summary>
-        public static void NewVersionRequired(string deviceId, string serviceUrl, out bool isNewVersion, out string productId,
+        public static void NewVersionRequired(string deviceId, string serviceUrl, out bool isNewVersion, out string updateUrl,
             out string description, out string version, out Exception exception)
         {
             isNewVersion = false;
-            productId = "";
+            updateUrl = "";
             description = "";
             version = "";
             exception = null;
@@ -45,7 +45,7 @@ namespace UpdateClient
                     throw new Exception("The update service gave no answer");
                 if (required == "1")
                 {
-                    productId = answer["UpdateURL"];
+                    updateUrl = answer["UpdateURL"];
                     description = answer["Description"];
                     version = answer["Version"];
                     isNewVersion = true;
