@@ -12,7 +12,7 @@ namespace PelmeDor.Synchronisation.Client
     /// </summary>
     public class GenericSQLiteClientTableSynchroniser : IClientTableSynchroniser
     {
-        #region Constants
+        #region Members
 
         /// <summary>
         /// The name of this entity in the device's database.
@@ -262,7 +262,7 @@ namespace PelmeDor.Synchronisation.Client
                     }
                 }
 
-                #region Testing 
+                #region Clear the dirty flag
 
                 // Only mark the record as sent if DirtiedAgain = 0 (i.e. it hasn't been modified since doing the query for
                 // changes
