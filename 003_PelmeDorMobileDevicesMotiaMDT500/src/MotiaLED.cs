@@ -4,7 +4,7 @@ namespace PelmeDor.Mobile.Devices.MotiaMDT5000
     {
         BLUETOOTH = 0,
         /// <summary>
-        /// Later members number implicitly from zero, so reordering changes values.
+        /// Later members number on from BLUETOOTH (GSM is 1), so reordering changes values.
         /// </summary>
         GSM,
         CAN,
