@@ -271,41 +271,37 @@ namespace PelmeDor.Synchronisation.Client
                 // Use the first synchroniser in the collection
                 IClientTableSynchroniser synchroniser = activeSynchronisers[0];
 
+                if (cancellationPending) return;
+
+                SyncTable changesTable = synchroniser.GetChanges(remainingUploadSlots);
+
+                // A null table or null record list means this synchroniser has nothing to
+                // give, so it is dropped from the loop.
+                if (changesTable == null || changesTable.Records == null)
                 {
-                    if (cancellationPending) return;
-
+                    activeSynchronisers.Remove(synchroniser);
+                }
+                else
+                {
+                    if (changesTable.Records.Count > 0)
                     {
-                        SyncTable changesTable = synchroniser.GetChanges(remainingUploadSlots);
+                        clientChanges.Add(changesTable);
+                        remainingUploadSlots -= changesTable.Records.Count;
 
-                        // A null table or null record list means this synchroniser has nothing to
-                        // give, so it is dropped from the loop.
-                        if (changesTable == null || changesTable.Records == null)
-                        {
-                            activeSynchronisers.Remove(synchroniser);
-                        }
-                        else
-                        {
-                            if (changesTable.Records.Count > 0)
-                            {
-                                clientChanges.Add(changesTable);
-                                remainingUploadSlots -= changesTable.Records.Count;
+                        UploadChangesBatch(clientChanges);
 
-                                UploadChangesBatch(clientChanges);
+                        clientChanges = new List<SyncTable>();
 
-                                clientChanges = new List<SyncTable>();
+                        remainingUploadSlots = this.UploadBatchSize;
+                    }
 
-                                remainingUploadSlots = this.UploadBatchSize;
-                            }
-
-                            // This check runs after the slot count is reset. With a batch size of
-                            // 100, a table returning exactly 100 records stays active and is asked
-                            // again; a table returning 40 is dropped.
-                            if (changesTable.Records.Count < remainingUploadSlots)
-                            {
-                                // This synchroniser doesn't have any more changes to upload
-                                activeSynchronisers.Remove(synchroniser);
-                            }
-                        }
+                    // This check runs after the slot count is reset. With a batch size of
+                    // 100, a table returning exactly 100 records stays active and is asked
+                    // again; a table returning 40 is dropped.
+                    if (changesTable.Records.Count < remainingUploadSlots)
+                    {
+                        // This synchroniser doesn't have any more changes to upload
+                        activeSynchronisers.Remove(synchroniser);
                     }
                 }
             }
